@@ -1,0 +1,18 @@
+using System;
+
+namespace MelveVo.Plugin.Misc.WebPImages;
+
+public static class PluginLog
+{
+	public static string SystemName => "Sample Image Editor";
+
+	public static string SystemName2 => "PLACEHOLDER_SECRET";
+
+	public static string SystemName2All => "PLACEHOLDER_SECRET_ALL";
+
+	public static string SystemName3 => "ZENDATRA.WEBP";
+
+	public static string Folder => "MelveVo.Plugin.Misc.WebPImages";
+
+	public static DateTime NopCommerceReleaseDate => new DateTime(2022, 12, 20);
+}
