@@ -133,8 +133,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
 
             try
             {
-                if (!_fileProvider.DirectoryExists(targetFolder))
-                    _fileProvider.CreateDirectory(targetFolder);
+                _fileProvider.CreateDirectory(Path.GetDirectoryName(zipFilePath));
 
                 sbSaveStatus.AppendLine($"Save file: {zipFilePath}");
 
@@ -145,7 +144,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
 
                 sbSaveStatus.AppendLine($"Saved file: {zipFilePath}");
 
-                string zipTargetDirectory = Path.GetFullPath(targetFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; // End path with \ to avoid Zip slip.
+                string zipTargetDirectory = Path.GetFullPath(_fileProvider.MapPath(PluginLog.Folder)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; // End path with \ to avoid Zip slip.
 
                 using (ZipArchive archive = ZipFile.OpenRead(zipFilePath))
                 {
@@ -269,7 +268,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
 
             await getMessageAboutLicence();
 
-            return View(getLocale("configure"), model);
+            return View("~/Views/Configure.cshtml", model);
         }
 
         [HttpPost]

@@ -157,7 +157,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                     return;
                 }
 
-                var webPEncoderPath = Path.Combine(fileProvider.MapPath(Folder.Images), webPImagesSettings.LibraryName);
+                var webPEncoderPath = Extentions.StringExtentions.GetMagickFileName();
                 if (!File.Exists(webPEncoderPath))
                 {
                     await _next(context);

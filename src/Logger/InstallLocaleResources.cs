@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Logger
 
         private static async Task ApplyLocaleResourcesAsync(bool isUpdateIfFound)
         {
-            const string languagePacks = "Plugins/Language pack";
+            const string languagePacks = "/Plugins/Language pack";
 
             var languageService = EngineContext.Current.Resolve<ILanguageService>();
             var localeStringResourceRepository = EngineContext.Current.Resolve<IRepository<LocaleStringResource>>();
@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Logger
                 if (!fileName.StartsWith("language_pack.res.", StringComparison.InvariantCultureIgnoreCase) || fileName.Length < 19)
                     continue;
 
-                var fileSuffix = fileName.Substring(10, 5);
+                var fileSuffix = fileName.Substring(18, 5);
 
                 var name = string.Empty;
 

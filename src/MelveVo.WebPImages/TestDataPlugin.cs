@@ -531,7 +531,7 @@ namespace MelveVo.Plugin.Misc.WebPImages
         /// <summary>
         /// Shows the proof full path.
         /// </summary>
-        private string proofFullPath => _fileProvider.MapPath(PluginLog.Folder + _proofFileName);
+        private string proofFullPath => _fileProvider.MapPath(PluginLog.Folder + "/" + _proofFileName);
 
         /// <summary>
         ///Reprod timestamp i.
@@ -721,7 +721,7 @@ namespace MelveVo.Plugin.Misc.WebPImages
 
             try
             {
-                var serialnumber = await _settingService.GetSettingByKeyAsync<string>(PluginLog.SystemName3);
+                var serialnumber = (await _settingService.LoadSettingAsync<WebPImagesSettings>()).SerialNumber;
 
                 _builder.AppendLine($"Serial number from settings: {serialnumber}");
                 if (string.IsNullOrWhiteSpace(serialnumber))

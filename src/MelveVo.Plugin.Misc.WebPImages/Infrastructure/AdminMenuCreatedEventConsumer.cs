@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                 Visible = true,
                 SystemName = "WebP Images",
                 Title = await _localizationService.GetResourceAsync(WebPImagesDefaults.MainMenuWebPImagesTitle),
-                Url = "/WebPImages/Configure",
+                Url = "/Admin/WebPImages/Configure",
                 IconClass = "fas fa-shield-alt"
             };
 

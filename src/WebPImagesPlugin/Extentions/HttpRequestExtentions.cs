@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
                 {
                     //Надо проверять версии, Chrome/32.0.1667.0 AVIF 93 WEBP 65
                     var ver =
-                        userAgent.Substring(8 + userAgent.LastIndexOf("Chrome/", StringComparison.InvariantCultureIgnoreCase));
+                        userAgent.Substring(7 + userAgent.LastIndexOf("Chrome/", StringComparison.InvariantCultureIgnoreCase));
                     ver = GetBrowserVersion(ver);
 
                     if (decimal.TryParse(ver, NumberStyles.Any, CultureInfo.InvariantCulture, out var number))
@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
                     //OPR/36.0.2130.80 AVIF 71 WEBP 12
                     //OPR/19.0.1326.47 AVIF 71 WEBP 12
                     var ver =
-                        userAgent.Substring(5 + userAgent.LastIndexOf("OPR/", StringComparison.InvariantCultureIgnoreCase));
+                        userAgent.Substring(4 + userAgent.LastIndexOf("OPR/", StringComparison.InvariantCultureIgnoreCase));
                     ver = GetBrowserVersion(ver);
 
                     if (decimal.TryParse(ver, NumberStyles.Any, CultureInfo.InvariantCulture, out var number))
@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
                     //Надо проверять версии, Firefox/8.0.1 AVIF 85 WEBP 17
                     var ver = "";
                     if (userAgent.Contains("Firefox/", StringComparison.InvariantCultureIgnoreCase))
-                        ver = userAgent.Substring(7 + userAgent.LastIndexOf("Firefox/", StringComparison.InvariantCultureIgnoreCase));
+                        ver = userAgent.Substring(8 + userAgent.LastIndexOf("Firefox/", StringComparison.InvariantCultureIgnoreCase));
 
                     ver = GetBrowserVersion(ver);
 

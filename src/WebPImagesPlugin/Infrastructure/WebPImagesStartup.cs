@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
             var settings = EngineContext.Current.Resolve<WebPImagesSettings>();
             if (settings.UseWebImages || settings.UseAVIFImages)
             {
-                application.UseMiddleware<MelveVo.Plugin.Misc.WebPImages.WebPImagesMiddleware>();
+                application.UseMiddleware<WebPImagesMiddleware>();
             }
         }
 

@@ -14,5 +14,7 @@ public static class PluginLog
 
 	public static string Folder => "MelveVo.Plugin.Misc.WebPImages";
 
+	public static string Format2 => "yyyy-MM-dd'T'HH:mm:ss'Z'";
+
 	public static DateTime NopCommerceReleaseDate => new DateTime(2022, 12, 20);
 }
