@@ -94,12 +94,10 @@ namespace MelveVo.Plugin.Misc.WebPImages.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/Admin/WebPImages/GetLogFile")).StatusCode);
             foreach (var action in new[] { "Configure", "DownloadLibraries", "ExtendTrial", "ClearLogFile" })
             {
-                var form = new FormUrlEncodedContent(new[] { KeyValuePair("save", ""), KeyValuePair("UseWebImages", "true") });
+                var form = StoreHost.Form(("save", ""), ("UseWebImages", "true"));
                 Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync($"/Admin/WebPImages/{action}", form)).StatusCode);
             }
             Assert.False(File.Exists(host.MagickFile));
         }
-
-        private static KeyValuePair<string, string> KeyValuePair(string key, string value) => new(key, value);
     }
 }

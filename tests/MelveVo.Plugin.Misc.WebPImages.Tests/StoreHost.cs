@@ -93,6 +93,9 @@ namespace MelveVo.Plugin.Misc.WebPImages.Tests
             CopyFile(native, Path.Combine(PluginFolder, "libwebp", "runtimes", "debian.8.1-x64", "native", Path.GetFileName(native)));
         }
 
+        public static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
+            new(fields.Select(field => new System.Collections.Generic.KeyValuePair<string, string>(field.Key, field.Value)));
+
         public static void WriteImage(string path, MagickFormat format)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
