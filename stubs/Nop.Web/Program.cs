@@ -66,6 +66,16 @@ startup.ConfigureServices(services, builder.Configuration);
 var app = builder.Build();
 EngineContext.Current = new NopEngine(app.Services);
 
+//the plugin's own files (its language pack) as the build lays them out, into a root named by --contentRoot
+var pluginFiles = Path.Combine(AppContext.BaseDirectory, PluginLog.Folder, "Plugins");
+foreach (var file in Directory.GetFiles(pluginFiles, "*", SearchOption.AllDirectories))
+{
+    var target = Path.Combine(app.Environment.ContentRootPath, PluginLog.Folder, "Plugins", Path.GetRelativePath(pluginFiles, file));
+    Directory.CreateDirectory(Path.GetDirectoryName(target));
+    if (!File.Exists(target))
+        File.Copy(file, target);
+}
+
 using (var scope = app.Services.CreateScope())
 {
     var provider = scope.ServiceProvider;
@@ -80,19 +90,21 @@ using (var scope = app.Services.CreateScope())
     }
 
     if (!provider.GetRequiredService<IRepository<Language>>().Table.Any())
-        await provider.GetRequiredService<IRepository<Language>>().InsertAsync(new[] { new Language { LanguageCulture = "en-US" } });
-
-    if (!provider.GetRequiredService<IRepository<Store>>().Table.Any())
-        await provider.GetRequiredService<IRepository<Store>>().InsertAsync(new[] { new Store { Url = app.Configuration["Nop:StoreUrl"] } });
-
-    if (!File.Exists(installedMark))
     {
+        await provider.GetRequiredService<IRepository<Language>>().InsertAsync(new[] { new Language { LanguageCulture = "en-US" } });
         //nopCommerce's own resources that the plugin shows
         await provider.GetRequiredService<IRepository<LocaleStringResource>>().InsertAsync(new[]
         {
             new LocaleStringResource { LanguageId = 1, ResourceName = "Admin.Plugins.Saved", ResourceValue = "The plugin has been saved successfully." },
             new LocaleStringResource { LanguageId = 1, ResourceName = "ActivityLog.EditSettings", ResourceValue = "Edited settings" }
         });
+    }
+
+    if (!provider.GetRequiredService<IRepository<Store>>().Table.Any())
+        await provider.GetRequiredService<IRepository<Store>>().InsertAsync(new[] { new Store { Url = app.Configuration["Nop:StoreUrl"] } });
+
+    if (!File.Exists(installedMark))
+    {
         await plugin.InstallAsync();
         File.WriteAllText(installedMark, PluginLog.Folder);
     }

@@ -19,7 +19,7 @@ using Xunit;
 namespace MelveVo.Plugin.Misc.WebPImages.Tests
 {
     /// <summary>
-    /// The stand-in host on a fresh root folder (or on the root of an earlier host), with the plugin's files as the build lays them out
+    /// The stand-in host on a fresh root folder, or on the root of an earlier host
     /// </summary>
     public sealed class StoreHost : WebApplicationFactory<Program>
     {
@@ -31,8 +31,6 @@ namespace MelveVo.Plugin.Misc.WebPImages.Tests
             _ownsRoot = root == null;
             Root = root ?? Directory.CreateTempSubdirectory("webp-store-").FullName;
             _configuration = configuration;
-            foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, PluginLog.Folder), "*", SearchOption.AllDirectories))
-                CopyFile(file, Path.Combine(PluginFolder, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, PluginLog.Folder), file)));
         }
 
         public string Root { get; }
