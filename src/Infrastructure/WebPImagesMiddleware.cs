@@ -149,18 +149,22 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
             var appSettings = EngineContext.Current.Resolve<AppSettings>();
             var zendatra_logger = new Logger.ZENDATRALogger(appSettings, fileProvider);
 
+            // Ошибки дальнейшего конвейера не перехватываем, чтобы не вызвать его для запроса повторно
+            var nextInvoked = false;
+            Task InvokeNextAsync() { nextInvoked = true; return _next(context); }
+
             try
             {
                 if (!webPImagesSettings.Enable)
                 {
-                    await _next(context);
+                    await InvokeNextAsync();
                     return;
                 }
 
                 var webPEncoderPath = Extentions.StringExtentions.GetMagickFileName();
                 if (!File.Exists(webPEncoderPath))
                 {
-                    await _next(context);
+                    await InvokeNextAsync();
                     return;
                 }
 
@@ -170,7 +174,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
 
                 if (!acceptsWebP)
                 {
-                    await _next(context);
+                    await InvokeNextAsync();
                     return;
                 }
 
@@ -185,7 +189,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
 
                 if (string.IsNullOrEmpty(srcImagePath))
                 {
-                    await _next(context);
+                    await InvokeNextAsync();
                     return;
                 }
 
@@ -198,7 +202,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                 // Проверяем существует ли файл, а также новее ли он, чем оригинал
                 if (ShouldSkipFileCheck(fileProvider, srcImagePath, cachedWebPPath))
                 {
-                    await _next(context);
+                    await InvokeNextAsync();
                     return;
                 }
 
@@ -207,7 +211,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
 
                 if (!Uri.TryCreate(loggedUrl, UriKind.Absolute, out var uri))
                 {
-                    await _next(context);
+                    await InvokeNextAsync();
                     return;
                 }
 
@@ -226,7 +230,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                         if (!string.IsNullOrWhiteSpace(webPImagesSettings.ConverterOptions.ErrorFileLog))
                             await zendatra_logger.InformationAsync($"MelveVo. WebPImages. The file format is not supported by middleware (Message: {webPImagesSettings.ConverterOptions.ErrorMessage})");
 
-                        await _next(context);
+                        await InvokeNextAsync();
                         return;
                     }
                     _checkedWebpFiles[cachedWebPPath] = DateTime.UtcNow;
@@ -238,7 +242,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                 if (!await _convertSemaphore.WaitAsync(_lockRetryDelay))
                 {
                     // Если слишком долго ждали, просто отдаём оригинал
-                    await _next(context);
+                    await InvokeNextAsync();
                     return;
                 }
 
@@ -247,7 +251,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                     // Ещё раз проверяем, может другой поток уже сделал это
                     if (ShouldSkipFileCheck(fileProvider, srcImagePath, cachedWebPPath))
                     {
-                        await _next(context);
+                        await InvokeNextAsync();
                         return;
                     }
 
@@ -283,10 +287,10 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                     _convertSemaphore.Release();
                 }
 
-                await _next(context);
+                await InvokeNextAsync();
                 return;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!nextInvoked)
             {
                 // При ошибке, записываем сообщение в лог и дальше передаём запрос дальше обычный без обработки
                 if (webPImagesSettings.ConverterOptions.ErrorLog)
