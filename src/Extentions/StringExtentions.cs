@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
             return RuntimeInformation.IsOSPlatform(OSPlatform.Linux) &&
             File.Exists("/etc/alpine-release");
         }
-        private static string GetOsLinuuxFolder()
+        private static string GetOsLinuxFolder()
         {
             if (!IsMuslLinux())
                 return "debian.8.1-x64";
@@ -25,33 +25,33 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
         //linux-x64\native\libwebp.so.7
         public static string GetNativeLibraryPath()
         {
-            var _fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
+            var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             var name = "";
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 //win7-x64
                 if (Environment.Is64BitProcess)
-                    name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
+                    name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
                         "libwebp", "runtimes", "win7-x64", "native");
                 else
-                    name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
+                    name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
                         "libwebp", "runtimes", "win7-x86", "native");
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 //linux-x64
                 //debian.8.1-x64
-                name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
-                    "libwebp", "runtimes", GetOsLinuuxFolder(), "native");
+                name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
+                    "libwebp", "runtimes", GetOsLinuxFolder(), "native");
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
                 //osx-x64
-                name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
+                name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
                     "libwebp", "runtimes", "osx-x64", "native");
             }
 
-            if (_fileProvider.DirectoryExists(name))
+            if (fileProvider.DirectoryExists(name))
                 return name;
 
             return "";
@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
             {
                 //debian.8.1-x64
                 //runtimes/linux-x64/native/libwebp.so.7
-                name = "libwebp/runtimes/" + GetOsLinuuxFolder() + "/native/libwebp.so.7";
+                name = "libwebp/runtimes/" + GetOsLinuxFolder() + "/native/libwebp.so.7";
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
@@ -87,25 +87,25 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
 
         public static string GetMagickFileName()
         {
-            var _fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
+            var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             var name = "";
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 if (Environment.Is64BitProcess)
-                    name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
+                    name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
                         "runtimes", "win10-x64", "native", "Magick.Native-Q8-x64.dll");
                 else
-                    name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
+                    name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
                         "runtimes", "win10-x86", "native", "Magick.Native-Q8-x86.dll");
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
-                    "runtimes", GetOsLinuuxFolder(), "native", "Magick.Native-Q8-x64.dll");
+                name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
+                    "runtimes", GetOsLinuxFolder(), "native", "Magick.Native-Q8-x64.dll");
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
-                name = _fileProvider.Combine(_fileProvider.MapPath(PluginLog.Folder),
+                name = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder),
                     "runtimes", "osx-x64", "native", "Magick.Native-Q8-x64.dll");
             }
 

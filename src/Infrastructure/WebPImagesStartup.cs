@@ -40,8 +40,8 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
 
             var libNative = StringExtentions.GetMagickFileName();
 
-            var _fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
-            if (!_fileProvider.FileExists(libNative))
+            var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
+            if (!fileProvider.FileExists(libNative))
                  return;
 
             var settings = EngineContext.Current.Resolve<WebPImagesSettings>();
