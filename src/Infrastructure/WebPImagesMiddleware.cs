@@ -108,26 +108,26 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
 
         private static MagickFormat? GetMagicFormatCore(string filePath)
         {
-            byte[] ba = new byte[12];
+            byte[] signature = new byte[12];
             int bytesRead;
 
-            using (var _sourceStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                bytesRead = _sourceStream.Read(ba, 0, ba.Length);
+            using (var sourceStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                bytesRead = sourceStream.Read(signature, 0, signature.Length);
 
-            if (bytesRead >= 3 && ba[0] == 0xFF && ba[1] == 0xD8 && ba[2] == 0xFF) // JPEG
+            if (bytesRead >= 3 && signature[0] == 0xFF && signature[1] == 0xD8 && signature[2] == 0xFF) // JPEG
                 return MagickFormat.Jpeg;
 
-            if (bytesRead >= 4 && ba[0] == 0x89 && ba[1] == 0x50 && ba[2] == 0x4E && ba[3] == 0x47) // PNG
+            if (bytesRead >= 4 && signature[0] == 0x89 && signature[1] == 0x50 && signature[2] == 0x4E && signature[3] == 0x47) // PNG
                 return MagickFormat.Png;
 
-            if (bytesRead >= 4 && ba[0] == 0x47 && ba[1] == 0x49 && ba[2] == 0x46 && ba[3] == 0x38) // GIF
+            if (bytesRead >= 4 && signature[0] == 0x47 && signature[1] == 0x49 && signature[2] == 0x46 && signature[3] == 0x38) // GIF
                 return MagickFormat.Gif;
 
-            if (bytesRead >= 2 && ba[0] == 0x42 && ba[1] == 0x4D) // BMP
+            if (bytesRead >= 2 && signature[0] == 0x42 && signature[1] == 0x4D) // BMP
                 return MagickFormat.Bmp;
 
-            if (bytesRead >= 12 && ba[0] == 0x52 && ba[1] == 0x49 && ba[2] == 0x46 && ba[3] == 0x46 && ba[8] == 0x57 && ba[9] == 0x45 &&
-                ba[10] == 0x42 && ba[11] == 0x50) // WebP
+            if (bytesRead >= 12 && signature[0] == 0x52 && signature[1] == 0x49 && signature[2] == 0x46 && signature[3] == 0x46 && signature[8] == 0x57 && signature[9] == 0x45 &&
+                signature[10] == 0x42 && signature[11] == 0x50) // WebP
                 return MagickFormat.WebP;
 
             return null;
@@ -147,7 +147,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
             var webPImagesSettings = EngineContext.Current.Resolve<WebPImagesSettings>();
             var logger = EngineContext.Current.Resolve<ILogger>();
             var appSettings = EngineContext.Current.Resolve<AppSettings>();
-            var zendatra_logger = new Logger.ZENDATRALogger(appSettings, fileProvider);
+            var zendatraLogger = new ZENDATRALogger(appSettings, fileProvider);
 
             // Ошибки дальнейшего конвейера не перехватываем, чтобы не вызвать его для запроса повторно
             var nextInvoked = false;
@@ -217,8 +217,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
 
 
                     // Проверяем, определялся ли формат недавно
-                var checkKey = cachedWebPPath;
-                if (!_checkedWebpFiles.TryGetValue(checkKey, out var lastChecked) || DateTime.UtcNow - lastChecked >= _checkInterval)
+                if (!_checkedWebpFiles.TryGetValue(cachedWebPPath, out var lastChecked) || DateTime.UtcNow - lastChecked >= _checkInterval)
                 {
                     var fileExtMagick = GetMagicFormatCore(srcImagePath);
                     if (fileExtMagick == null)
@@ -228,7 +227,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                             await logger.ErrorAsync($"MelveVo. WebPImages. The file format is not supported by middleware (Message: {webPImagesSettings.ConverterOptions.ErrorMessage})");
 
                         if (!string.IsNullOrWhiteSpace(webPImagesSettings.ConverterOptions.ErrorFileLog))
-                            await zendatra_logger.InformationAsync($"MelveVo. WebPImages. The file format is not supported by middleware (Message: {webPImagesSettings.ConverterOptions.ErrorMessage})");
+                            await zendatraLogger.InformationAsync($"MelveVo. WebPImages. The file format is not supported by middleware (Message: {webPImagesSettings.ConverterOptions.ErrorMessage})");
 
                         await InvokeNextAsync();
                         return;
@@ -266,7 +265,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                             await logger.ErrorAsync($"MelveVo. WebPImages. Error conversion WebP {webPImagesSettings.ConverterOptions.ErrorMessage}");
 
                         if (!string.IsNullOrWhiteSpace(webPImagesSettings.ConverterOptions.ErrorFileLog))
-                            await zendatra_logger.InformationAsync($"MelveVo. WebPImages. Error conversion WebP {webPImagesSettings.ConverterOptions.ErrorMessage}");
+                            await zendatraLogger.InformationAsync($"MelveVo. WebPImages. Error conversion WebP {webPImagesSettings.ConverterOptions.ErrorMessage}");
                     }
                     else
                     {
@@ -279,7 +278,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                             (!ShouldSkipFileCheck(fileProvider, srcImagePath, cachedWebPPath) ||
                             processor.UseOptimization || webPImagesSettings.ConverterOptions.SuccessFileLog
                             .Contains(FileLogTag.PathAsCache, StringComparison.OrdinalIgnoreCase)))
-                            await zendatra_logger.InformationAsync($"MelveVo. WebPImages. Success {(processor.UseOptimization ? "optimization" : "conversion")} WebP {loggedUrl}.");
+                            await zendatraLogger.InformationAsync($"MelveVo. WebPImages. Success {(processor.UseOptimization ? "optimization" : "conversion")} WebP {loggedUrl}.");
                     }
                 }
                 finally
@@ -297,7 +296,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                     await logger.ErrorAsync($"MelveVo. WebPImages. Error fatal {webPImagesSettings.ConverterOptions.ErrorMessage}", ex);
 
                 if (!string.IsNullOrWhiteSpace(webPImagesSettings.ConverterOptions.ErrorFileLog))
-                    await zendatra_logger.ErrorAsync($"MelveVo. WebPImages. Error fatal {webPImagesSettings.ConverterOptions.ErrorMessage}", ex);
+                    await zendatraLogger.ErrorAsync($"MelveVo. WebPImages. Error fatal {webPImagesSettings.ConverterOptions.ErrorMessage}", ex);
             }
 
             await _next(context);
