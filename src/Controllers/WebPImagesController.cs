@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
         private bool _showDebugInfo;
         private readonly TestDataPlugin _vsn;
 
-        private readonly ZENDATRALogger _funcLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         #endregion
 
@@ -80,15 +80,15 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
             _vsn = vsn;
             _showDebugInfo = webPImagesSettings.showDebugInfo;
 
-            _funcLogger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         private async Task updateLog(string message)
         {
-            if (_funcLogger == null)
+            if (_zendatraLogger == null)
                 return;
 
-            await _funcLogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
         #endregion
@@ -128,8 +128,8 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
 
             StringBuilder sbSaveStatus = new StringBuilder();
 
-            string platform = GetNativeLibraryZipPath();
-            string zipFilePath = _fileProvider.Combine(targetFolder, platform);
+            string libraryZipPath = GetNativeLibraryZipPath();
+            string zipFilePath = _fileProvider.Combine(targetFolder, libraryZipPath);
 
             try
             {
@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
 
                 sbSaveStatus.AppendLine($"Save file: {zipFilePath}");
 
-                string downloadUrl = $"https://downloads.example/webp_images/{platform}";
+                string downloadUrl = $"https://downloads.example/webp_images/{libraryZipPath}";
                 byte[] fileBytes = await _httpClientFactory.CreateClient(NopHttpDefaults.DefaultHttpClient).GetByteArrayAsync(downloadUrl);
                 await using (FileStream sourceStream = new FileStream(zipFilePath, FileMode.Create))
                     await sourceStream.WriteAsync(fileBytes, 0, fileBytes.Length);
@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
                         {
                             string newFilePath = Path.GetFullPath(Path.Combine(zipTargetDirectory, entry.FullName));
                             if (!newFilePath.StartsWith(zipTargetDirectory, StringComparison.OrdinalIgnoreCase))
-                                throw new System.IO.InvalidDataException($"The archive entry '{entry.FullName}' belongs outside the zip root folder.");
+                                throw new InvalidDataException($"The archive entry '{entry.FullName}' belongs outside the zip root folder.");
 
                             _fileProvider.CreateDirectory(Path.GetDirectoryName(newFilePath));
 
@@ -375,7 +375,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
             if (!await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageSettings))
                 return AccessDeniedView();
 
-            _funcLogger.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
 
             return RedirectToAction(nameof(Configure), "WebPImages", new { area = AreaNames.ADMIN });
         }
@@ -385,9 +385,9 @@ namespace MelveVo.Plugin.Misc.WebPImages.Controllers
             if (!await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageSettings))
                 return AccessDeniedView();
 
-            byte[] logBytes = await _funcLogger.ReadAllBytesAsync();
+            byte[] logBytes = await _zendatraLogger.ReadAllBytesAsync();
             if (logBytes != null)
-                return File(logBytes, MimeTypes.TextPlain, _fileProvider.GetFileName(_funcLogger.GetLogFilePath()));
+                return File(logBytes, MimeTypes.TextPlain, _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
 
             return RedirectToAction(nameof(Configure), "WebPImages", new { area = AreaNames.ADMIN });
         }

@@ -47,20 +47,20 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                 return;
 
             // it's better to compare system names than text titles, because text titles may change
-            var catalogNode = eventMessage.RootMenuItem;
+            var rootNode = eventMessage.RootMenuItem;
             
-            var companyNode = catalogNode.ChildNodes.FirstOrDefault(x => x.SystemName == AdminMenuDefaults.ConfigurationMenuSystemName);
+            var configurationNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == AdminMenuDefaults.ConfigurationMenuSystemName);
 
-            if (companyNode == null)
+            if (configurationNode == null)
             {
-                companyNode = new AdminMenuItem
+                configurationNode = new AdminMenuItem
                 {
                     Visible = true,
                     SystemName = "Misc menu item",
                     Title = "Misc menu item",
                     IconClass= "far fa-circle"
                 };
-                catalogNode.ChildNodes.Add(companyNode);
+                rootNode.ChildNodes.Add(configurationNode);
             }
 
             var webPImagesNode = new AdminMenuItem
@@ -72,10 +72,10 @@ namespace MelveVo.Plugin.Misc.WebPImages.Infrastructure
                 IconClass = "fas fa-shield-alt"
             };
 
-            companyNode.ChildNodes.Add(webPImagesNode);
+            configurationNode.ChildNodes.Add(webPImagesNode);
 
             // sort child nodes
-            companyNode.ChildNodes = companyNode.ChildNodes.OrderBy(p => p.Title).ToList();
+            configurationNode.ChildNodes = configurationNode.ChildNodes.OrderBy(p => p.Title).ToList();
         }
         #endregion
     }
