@@ -17,7 +17,9 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
             if (agentString.Contains("+", StringComparison.InvariantCultureIgnoreCase))
                 agentString = agentString.Substring(0, Math.Min(agentString.Length, 2 + agentString.IndexOf("+", StringComparison.InvariantCultureIgnoreCase)));
 
-            return agentString;
+            //главная версия: 120.0.6099.71 Safari/537.36 -> 120
+            var end = agentString.IndexOfAny(new[] { '.', ' ' });
+            return end > 0 ? agentString.Substring(0, end) : agentString;
         }
 
         public static (bool, bool) SupportWebImages(this HttpRequest request)
@@ -39,7 +41,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
             var userAgent = agent.HasValue ? (string)agent.Value : null;
             if (!string.IsNullOrWhiteSpace(userAgent))
             {
-                if (userAgent.Contains("Chrome/", StringComparison.InvariantCultureIgnoreCase))
+                if (userAgent.Contains("Chrome/", StringComparison.InvariantCultureIgnoreCase) && !userAgent.Contains("Edg", StringComparison.InvariantCultureIgnoreCase))
                 {
                     //Надо проверять версии, Chrome/32.0.1667.0 AVIF 93 WEBP 65
                     var ver =
@@ -52,7 +54,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
                             return (true, true);
 
                         else if (number >= 65)
-                            return (true, webp);
+                            return (false, true);
                     }
 
                     return (false, webp);
@@ -86,7 +88,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
                             return (true, true);
 
                         else if (number >= 18)
-                            return (true, webp);
+                            return (false, true);
                     }
 
                     return (false, webp);
@@ -108,7 +110,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
                             return (true, true);
 
                         else if (number >= 12)
-                            return (true, webp);
+                            return (false, true);
                     }
 
                     return (false, webp);
@@ -130,7 +132,7 @@ namespace MelveVo.Plugin.Misc.WebPImages.Extentions
                             return (true, true);
 
                         else if (number >= 17)
-                            return (true, webp);
+                            return (false, true);
                     }
 
                     return (false, webp);
